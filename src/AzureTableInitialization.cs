@@ -94,9 +94,8 @@ namespace FENNELIN.RegionDataAllocations
         /// </summary>
         public static void SetAzureTableContextDefaults(string azureDataConnectionString)
         {
-            // The exception thrown below is caught by the handler that follows, so a missing
-            // connection string never reaches the caller. The table name is still assigned in that
-            // case.
+            // A missing connection string throws to the caller. The table name is still assigned in
+            // that case.
             try
             {
                 AzureTableDataConnectionString = azureDataConnectionString;
@@ -115,6 +114,7 @@ namespace FENNELIN.RegionDataAllocations
             }
             catch (NullReferenceException)
             {
+                throw;
             }
         }
 

@@ -52,10 +52,11 @@ namespace FENNELIN.RegionDataAllocations
 
             try
             {
-                // StartsWith has to be translated by the table query provider. Any failure in
-                // building or running the query ends up in the catch below as a null result.
+                // The table service has no starts-with operator, so the prefix becomes a key range:
+                // from the prefix up to, not including, the prefix with its last character raised by one.
+                string prefixEnd = prefix.Substring(0, prefix.Length - 1) + (char)(prefix[prefix.Length - 1] + 1);
                 var query
-                    = _projectDataServiceContext.AllocationsTable.Where(c => c.PartitionKey.StartsWith(prefix));
+                    = _projectDataServiceContext.AllocationsTable.Where(c => c.PartitionKey.CompareTo(prefix) >= 0 && c.PartitionKey.CompareTo(prefixEnd) < 0);
 
                 CloudTableQuery<RegionDataAllocationsModel> cloudTableQuery
                         = query.AsTableServiceQuery<RegionDataAllocationsModel>();
@@ -146,12 +147,12 @@ namespace FENNELIN.RegionDataAllocations
                     _projectDataServiceContext.AllocationsTable.Where(
                         c => c.PartitionKey == partitionKey && c.RowKey == sourceRegionID.ToString());
                 
-                // Returns null when no record matches. A query error also returns null, so a
-                // caller cannot tell a missing record from a failure.
+                // Returns null when no record matches (the service answers 404). Any other query
+                // error reaches the caller.
                 allocationData = query.FirstOrDefault<RegionDataAllocationsModel>();
                 
             }
-            catch (Exception) { return null; }
+            catch (DataServiceQueryException e) when (e.Response.StatusCode == 404) { return null; }
 
             return allocationData;
         }

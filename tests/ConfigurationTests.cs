@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using FENNELIN.RegionDataAllocations;
@@ -19,7 +20,7 @@ namespace FENNELIN.RegionDataAllocations.Tests
             Assert.Equal("DataConnectionString", settings.AzureTableDataConnectionString);
 
             settings.AllocationsTableName = null;
-            AzureTableInitialization.SetAzureTableContextDefaults("");
+            Assert.Throws<NullReferenceException>(() => AzureTableInitialization.SetAzureTableContextDefaults(""));
             Assert.Equal("Allocations", settings.AllocationsTableName);
             Assert.Null(AzureTableInitialization.GetAccount());
         }

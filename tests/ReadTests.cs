@@ -88,7 +88,7 @@ namespace FENNELIN.RegionDataAllocations.Tests
             Assert.Null(source.Read("a", 1, 2, 9));
 
             UseKey("d3Jvbmc=");
-            Assert.Null(new RegionDataAllocationsSource().Read("a", 1, 2, 3));
+            Assert.ThrowsAny<InvalidOperationException>(() => new RegionDataAllocationsSource().Read("a", 1, 2, 3));
         }
     }
 }

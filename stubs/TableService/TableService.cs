@@ -118,14 +118,14 @@ namespace TableService
             var tests = new List<Func<Dictionary<string, string>, bool>>();
             MatchEvaluator clause = m =>
             {
-                string name = m.Groups[1].Value + m.Groups[3].Value;
-                string value = (m.Groups[2].Value + m.Groups[4].Value).Replace("''", "'");
-                bool prefix = m.Groups[1].Success;
-                tests.Add(row => row.ContainsKey(name)
-                    && (prefix ? row[name].StartsWith(value, StringComparison.Ordinal) : row[name] == value));
+                string name = m.Groups[1].Value, op = m.Groups[2].Value;
+                string value = m.Groups[3].Value.Replace("''", "'");
+                tests.Add(row => row.ContainsKey(name) && (op == "ge" ? string.CompareOrdinal(row[name], value) >= 0
+                    : op == "lt" ? string.CompareOrdinal(row[name], value) < 0 : row[name] == value));
                 return "x";
             };
-            string pattern = @"startswith\((\w+)," + Value + @"\)|(\w+)(?: eq |=)" + Value;
+            // Like the Table service, no string functions such as startswith: comparisons only.
+            string pattern = @"(\w+)(?: (eq|ge|lt) |=)" + Value;
             string keys = Regex.Replace(target.Groups[2].Value, pattern, clause);
             string filter = Regex.Replace(request.QueryString["$filter"] ?? "", pattern, clause);
             if (!Regex.IsMatch(keys, @"^( *x *(,|$))*$") || !Regex.IsMatch(filter.Replace("(", "").Replace(")", ""), @"^( *x *(and|$))*$"))
