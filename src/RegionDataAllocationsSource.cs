@@ -14,7 +14,7 @@ namespace FENNELIN.RegionDataAllocations
     public class RegionDataAllocationsSource
     {
         private readonly RegionDataAllocationsServiceContext
-                                    _projectDataServiceContext;
+                                    _allocationsServiceContext;
 
 
         public RegionDataAllocationsSource()
@@ -24,7 +24,7 @@ namespace FENNELIN.RegionDataAllocations
             // SetAzureTableContextDefaults has been given a value.
             CloudStorageAccount account = AzureTableInitialization.GetAccount();
 
-            _projectDataServiceContext =
+            _allocationsServiceContext =
               new RegionDataAllocationsServiceContext(
                     account.TableEndpoint.ToString(),
                     account.Credentials);
@@ -46,7 +46,7 @@ namespace FENNELIN.RegionDataAllocations
 
             // Needed to override a potential error with the MergeOption that
             // allows for rapid returns of data via the table connections.
-            _projectDataServiceContext.MergeOption = MergeOption.NoTracking;
+            _allocationsServiceContext.MergeOption = MergeOption.NoTracking;
 
             IEnumerable<RegionDataAllocationsModel> allocationData = null;
 
@@ -56,7 +56,7 @@ namespace FENNELIN.RegionDataAllocations
                 // from the prefix up to, not including, the prefix with its last character raised by one.
                 string prefixEnd = prefix.Substring(0, prefix.Length - 1) + (char)(prefix[prefix.Length - 1] + 1);
                 var query
-                    = _projectDataServiceContext.AllocationsTable.Where(c => c.PartitionKey.CompareTo(prefix) >= 0 && c.PartitionKey.CompareTo(prefixEnd) < 0);
+                    = _allocationsServiceContext.AllocationsTable.Where(c => c.PartitionKey.CompareTo(prefix) >= 0 && c.PartitionKey.CompareTo(prefixEnd) < 0);
 
                 CloudTableQuery<RegionDataAllocationsModel> cloudTableQuery
                         = query.AsTableServiceQuery<RegionDataAllocationsModel>();
@@ -93,12 +93,12 @@ namespace FENNELIN.RegionDataAllocations
 
             // Needed to override a potential error with the MergeOption that
             // allows for rapid returns of data via the table connections.
-            _projectDataServiceContext.MergeOption = MergeOption.NoTracking;
+            _allocationsServiceContext.MergeOption = MergeOption.NoTracking;
 
             try
             {
                 var query
-                    = _projectDataServiceContext.AllocationsTable.Where(c => c.PartitionKey == partitionKey );
+                    = _allocationsServiceContext.AllocationsTable.Where(c => c.PartitionKey == partitionKey );
 
                 CloudTableQuery<RegionDataAllocationsModel> cloudTableQuery = query.AsTableServiceQuery<RegionDataAllocationsModel>();
 
@@ -135,7 +135,7 @@ namespace FENNELIN.RegionDataAllocations
 
             // Needed to override a potential error with the MergeOption that
             // allows for rapid returns of data via the table connections.
-            _projectDataServiceContext.MergeOption = MergeOption.NoTracking;
+            _allocationsServiceContext.MergeOption = MergeOption.NoTracking;
 
             RegionDataAllocationsModel allocationData = null;
 
@@ -144,7 +144,7 @@ namespace FENNELIN.RegionDataAllocations
                 // The row key is the source region id written as a decimal string. For example, 42
                 // becomes "42".
                 var query =
-                    _projectDataServiceContext.AllocationsTable.Where(
+                    _allocationsServiceContext.AllocationsTable.Where(
                         c => c.PartitionKey == partitionKey && c.RowKey == sourceRegionID.ToString());
                 
                 // Returns null when no record matches (the service answers 404). Any other query
