@@ -123,12 +123,12 @@ namespace FENNELIN.RegionDataAllocations
 
                 // use the name (key) to get property info from this class
                 // in a convoluted way
-                PropertyInfo fieldInfo = this.GetType().GetProperty(entry.Name);
+                PropertyInfo propertyInfo = this.GetType().GetProperty(entry.Name);
 
-                // using the newly-fetched field info resource, set
+                // using the newly-fetched property info, set
                 // the appropriate field on this class to the value
                 // found in the serialized data
-                fieldInfo.SetValue(this, entry.Value, null);
+                propertyInfo.SetValue(this, entry.Value, null);
             }
         }
 
@@ -143,18 +143,18 @@ namespace FENNELIN.RegionDataAllocations
         {
             // GetProperties also returns properties inherited from TableServiceEntity, so the key
             // fields round-trip along with the allocation values.
-            PropertyInfo[] fields = typeof(RegionDataAllocationsModel).GetProperties(
+            PropertyInfo[] properties = typeof(RegionDataAllocationsModel).GetProperties(
                               BindingFlags.Public |
                               BindingFlags.Instance);
 
             // loop over all the public properties in this class
-            foreach (PropertyInfo fieldInfo in fields)
+            foreach (PropertyInfo propertyInfo in properties)
             {
                 // using the name of the property as the key into
                 // the serialization information, add the
                 // property's value
-                info.AddValue(fieldInfo.Name,
-                    fieldInfo.GetValue(this, null));
+                info.AddValue(propertyInfo.Name,
+                    propertyInfo.GetValue(this, null));
             }
         }
     }
