@@ -25,7 +25,7 @@ namespace FENNELIN.RegionDataAllocations
     /// SquareFootage: float.
     /// </summary>
     [Serializable]
-    public class RegionDataAllocationsModel : Microsoft.WindowsAzure.StorageClient.TableServiceEntity, System.Runtime.Serialization.ISerializable
+    public class RegionDataAllocationsModel : TableServiceEntity, ISerializable
     {
 
         /// <summary>

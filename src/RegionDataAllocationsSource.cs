@@ -166,7 +166,7 @@ namespace FENNELIN.RegionDataAllocations
     /// Setting them on any one context changes them for all contexts.
     /// </summary>
     public class RegionDataAllocationsServiceContext :
-                Microsoft.WindowsAzure.StorageClient.TableServiceContext, IAzureSettings
+                TableServiceContext, IAzureSettings
     {
         public RegionDataAllocationsServiceContext
                 (string baseAddress, StorageCredentials credentials)
