@@ -102,11 +102,9 @@ namespace FENNELIN.RegionDataAllocations
 
                 CloudTableQuery<RegionDataAllocationsModel> cloudTableQuery = query.AsTableServiceQuery<RegionDataAllocationsModel>();
 
-                IEnumerable<RegionDataAllocationsModel> results = cloudTableQuery.Execute();
-
                 // The query is lazy, so a storage error can surface later while the caller is
                 // enumerating, and this method does not catch it.
-                return results;
+                return cloudTableQuery.Execute();
 
             }
             catch (Exception) { return null; }
